@@ -1,0 +1,6 @@
+namespace Qingyi.Core;
+
+public interface AIProvider
+{
+    Task<TranslationResult> TranslateAsync(TranslationRequest request, CancellationToken cancellationToken);
+}

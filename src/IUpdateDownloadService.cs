@@ -1,0 +1,10 @@
+namespace Qingyi.Core;
+
+public interface IUpdateDownloadService
+{
+    Task<string> DownloadAsync(
+        UpdateManifest manifest,
+        string targetPath,
+        IProgress<UpdateDownloadProgress> progress,
+        CancellationToken cancellationToken);
+}

@@ -1,0 +1,6 @@
+namespace Qingyi.Core;
+
+public interface IUpdateManifestClient
+{
+    Task<UpdateManifest> GetAsync(CancellationToken cancellationToken);
+}

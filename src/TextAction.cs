@@ -1,0 +1,6 @@
+namespace Qingyi.Core;
+
+public interface TextAction
+{
+    Task<TextActionResult> TryGetTextAsync(CancellationToken cancellationToken);
+}
