@@ -1,0 +1,3 @@
+namespace Qingyi.Core;
+
+public sealed record TextActionResult(bool Success, string Text, string Message);

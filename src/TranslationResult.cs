@@ -1,0 +1,3 @@
+namespace Qingyi.Core;
+
+public sealed record TranslationResult(string Text);
