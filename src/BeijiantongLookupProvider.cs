@@ -146,6 +146,7 @@ public sealed class BeijiantongLookupProvider
     private static int ReadInt(JsonElement element, string name)
     {
         if (!element.TryGetProperty(name, out var value) ||
+            value.ValueKind != JsonValueKind.Number ||
             !value.TryGetInt32(out var number))
         {
             return 0;
@@ -157,6 +158,7 @@ public sealed class BeijiantongLookupProvider
     private static decimal? ReadDecimal(JsonElement element, string name)
     {
         if (!element.TryGetProperty(name, out var value) ||
+            value.ValueKind != JsonValueKind.Number ||
             !value.TryGetDecimal(out var number))
         {
             return null;

@@ -33,6 +33,17 @@ public sealed class BeijiantongLookupProviderTests
             part);
     }
 
+    [Fact]
+    public async Task NullNumbersAreReadAsMissing()
+    {
+        var body = """{"results": [{"id": 7, "match_score": null, "price_range": {"price_min": null, "price_max": 300}}]}""";
+        var provider = new BeijiantongLookupProvider(new HttpClient(new FakeHttpHandler(_ => FakeHttpHandler.Json(body))));
+
+        var part = await provider.SearchBestAsync("seal", CancellationToken.None);
+
+        Assert.Equal((0, null, 300m), (part!.MatchScore, part.PriceMin, part.PriceMax));
+    }
+
     [Theory]
     [InlineData(" a ", """{"results": []}""")]
     [InlineData("seal", """{"results": []}""")]
