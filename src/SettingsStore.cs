@@ -168,21 +168,20 @@ public sealed class SettingsStore : ISettingsStore
         // Cleanup: if anything throws, the .tmp is removed in the finally block so
         // we don't accumulate stale temp files. Best-effort delete; if THAT also
         // throws we swallow it rather than mask the primary failure.
-        var path = _path;
-        var fullPath = Path.GetFullPath(path);
+        var fullPath = Path.GetFullPath(_path);
         var dir = Path.GetDirectoryName(fullPath)!;
-        var tmpPath = Path.Combine(dir, "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        var tmpPath = Path.Combine(dir, "." + Path.GetFileName(_path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
         _fileOperations.CreateDirectory(dir);
         try
         {
             _fileOperations.WriteAllTextAndFlush(tmpPath, raw);
-            if (_fileOperations.FileExists(path))
+            if (_fileOperations.FileExists(_path))
             {
-                _fileOperations.ReplaceFile(tmpPath, path);
+                _fileOperations.ReplaceFile(tmpPath, _path);
             }
             else
             {
-                _fileOperations.MoveFile(tmpPath, path);
+                _fileOperations.MoveFile(tmpPath, _path);
             }
         }
         finally
